@@ -26,11 +26,16 @@ namespace Tests
             return dir;
         }
 
+        static string Log(string packname, string[] names)
+        {
+            return names.Length + "\n" + packname + "\n" + string.Join("\n", names) + "\n";
+        }
+
         // Writes log.txt and one file per name whose content is "<name> content".
         static void MakeFolder(string dir, string packname, params string[] names)
         {
             Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "log.txt"), names.Length + "\n" + packname + "\n" + string.Join("\n", names) + "\n");
+            File.WriteAllText(Path.Combine(dir, "log.txt"), Log(packname, names));
             foreach (string name in names)
             {
                 File.WriteAllText(Path.Combine(dir, name), name + " content");
@@ -47,7 +52,7 @@ namespace Tests
 
         static void AssertUnpacked(string dir, string packname, params string[] names)
         {
-            Assert.Equal(names.Length + "\n" + packname + "\n" + string.Join("\n", names) + "\n", File.ReadAllText(Path.Combine(dir, "log.txt")));
+            Assert.Equal(Log(packname, names), File.ReadAllText(Path.Combine(dir, "log.txt")));
             foreach (string name in names)
             {
                 Assert.Equal(name + " content", File.ReadAllText(Path.Combine(dir, name)));
