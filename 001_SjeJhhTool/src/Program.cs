@@ -29,7 +29,7 @@ namespace SjeJhhTool
             ProcessStartInfo info = new ProcessStartInfo(enc.FullName, String.Format("\"{0}\" \"{1}\" {2}", i, o, pass));
             info.UseShellExecute = false;
             info.CreateNoWindow = true;
-            Process pr = Process.Start(info);
+            using Process pr = Process.Start(info);
             // Wait for the helper to finish, because the next step opens its output file.
             pr.WaitForExit();
         }
@@ -187,14 +187,14 @@ namespace SjeJhhTool
         }
         void Pack()
         {
-            StreamReader sr = new StreamReader("log.txt");
+            using StreamReader sr = new StreamReader("log.txt");
             // The count on the first line is written to the index as given. Entries come from
             // every remaining line, so the two must agree for Unpack to read back the same number.
             int n = Int32.Parse(sr.ReadLine());
             string packname = sr.ReadLine();
-            FileStream pfs = File.Open("SJE.JHH", FileMode.Create);
+            using FileStream pfs = File.Open("SJE.JHH", FileMode.Create);
             BinaryWriter pbw = new BinaryWriter(pfs);
-            FileStream ifs = File.Open("idx", FileMode.Create);
+            using FileStream ifs = File.Open("idx", FileMode.Create);
             BinaryWriter ibw = new BinaryWriter(ifs);
             // These two zeros reserve the 8-byte header. It is overwritten at the end with the
             // index offset and length, so the first entry's data starts at offset 8.
@@ -218,7 +218,7 @@ namespace SjeJhhTool
                     Encrypt(filename, filename + ".enc", String.Format("\"{0}\"", contentkey));
                 }
                 Console.WriteLine("Inserting {0}...", filename);
-                FileStream fs = File.OpenRead(filename + (enp ? ".enc" : ""));
+                using FileStream fs = File.OpenRead(filename + (enp ? ".enc" : ""));
                 BinaryReader br = new BinaryReader(fs);
                 ibw.Write(filename.Length + 1);
                 ibw.Write(Encoding.ASCII.GetBytes(filename));
@@ -239,7 +239,7 @@ namespace SjeJhhTool
             Console.WriteLine("Encrypting index...");
             Encrypt("idx", "idx.enc", String.Format("\"{0}\"", indexkey));
             Console.WriteLine("Inserting index...");
-            FileStream il = File.OpenRead("idx.enc");
+            using FileStream il = File.OpenRead("idx.enc");
             BinaryReader ir = new BinaryReader(il);
             int idxlen = (int)il.Length;
             pbw.Write(ir.ReadBytes((int)il.Length));
@@ -257,22 +257,22 @@ namespace SjeJhhTool
         }
         void Unpack()
         {
-            FileStream fs = File.OpenRead("SJE.JHH");
+            using FileStream fs = File.OpenRead("SJE.JHH");
             BinaryReader br = new BinaryReader(fs);
-            StreamWriter sw = new StreamWriter("log.txt");
+            using StreamWriter sw = new StreamWriter("log.txt");
             int idxoffset = br.ReadInt32();
             int idxlen = br.ReadInt32();
             Console.WriteLine("index offset: {0:x}, index length: {1:x}", idxoffset, idxlen);
             fs.Seek(idxoffset, SeekOrigin.Begin);
             Console.WriteLine("Extracting index...");
-            FileStream il = File.Open("idx.enc", FileMode.Create);
+            using FileStream il = File.Open("idx.enc", FileMode.Create);
             BinaryWriter iw = new BinaryWriter(il);
             iw.Write(br.ReadBytes(idxlen));
             iw.Close();
             il.Close();
             Console.WriteLine("Decrypting index...");
             Encrypt("idx.enc", "idx", String.Format("\"{0}\"", indexkey));
-            FileStream ifs = File.OpenRead("idx");
+            using FileStream ifs = File.OpenRead("idx");
             BinaryReader ir = new BinaryReader(ifs);
             int n = ir.ReadInt32();
             // log.txt mirrors the index: the count, the pack name, then one name per entry in
@@ -294,7 +294,7 @@ namespace SjeJhhTool
                 Console.WriteLine("Extracting {0}...", fn);
                 // Encrypted entries are first written as "name.enc", then decrypted next to it
                 // under the plain name.
-                FileStream ofs = File.Open(fn + (enp ? ".enc" : ""), FileMode.Create);
+                using FileStream ofs = File.Open(fn + (enp ? ".enc" : ""), FileMode.Create);
                 BinaryWriter bw = new BinaryWriter(ofs);
                 // The index gives absolute offsets into SJE.JHH, so each entry is read with a seek
                 // and does not depend on the previous one.
