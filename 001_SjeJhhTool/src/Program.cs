@@ -14,7 +14,7 @@ namespace SjeJhhTool
         /// &amp;&amp; binds tighter than ||, so everything under "config" matches regardless of
         /// extension. The path tested is the pack name from the index, not the folder on disk.
         /// </summary>
-        private bool IsEncypted(string path, string fn)
+        private bool IsEncrypted(string path, string fn)
         {
             return path.StartsWith("config") ||
                 fn.EndsWith(".lua") && path.StartsWith("ai") ||
@@ -211,7 +211,7 @@ namespace SjeJhhTool
             while (!sr.EndOfStream)
             {
                 string filename = sr.ReadLine();
-                bool enp = IsEncypted(packname, filename);
+                bool enp = IsEncrypted(packname, filename);
                 if (enp)
                 {
                     Console.WriteLine("Encrypting {0}...", filename);
@@ -290,7 +290,7 @@ namespace SjeJhhTool
                 int offset = ir.ReadInt32();
                 int length = ir.ReadInt32();
                 sw.WriteLine(fn);
-                bool enp = IsEncypted(packname, fn);
+                bool enp = IsEncrypted(packname, fn);
                 Console.WriteLine("Extracting {0}...", fn);
                 // Encrypted entries are first written as "name.enc", then decrypted next to it
                 // under the plain name.
